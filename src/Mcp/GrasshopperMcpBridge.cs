@@ -63,8 +63,8 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                         Rhino.RhinoApp.WriteLine($"[BelviRel] Grasshopper MCP Bridge active on http://127.0.0.1:{Port}/");
 
                         BelviRel.Grasshopper.Plugin.Telemetry.UsageLoggerClient.RecordUsage(
-                            command: "BelviRel.Grasshopper.McpBridgeStarted",
-                            status: "ok");
+                            functionName: "BelviRel.Grasshopper.McpBridgeStarted",
+                            result: "ok");
 
                         return;
                     }
@@ -122,9 +122,9 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                     if (!ct.IsCancellationRequested)
                     {
                         BelviRel.Grasshopper.Plugin.Telemetry.ErrorDumpClient.SendError(
-                            exception: ex,
-                            methodName: "GrasshopperMcpBridge.ListenLoop",
-                            showMessage: false);
+                            ex: ex,
+                            funcName: "GrasshopperMcpBridge.ListenLoop",
+                            isSilent: true);
                     }
                 }
             }
@@ -316,9 +316,9 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                 resp.OutputStream.Write(errBytes, 0, errBytes.Length);
 
                 BelviRel.Grasshopper.Plugin.Telemetry.ErrorDumpClient.SendError(
-                    exception: ex,
-                    methodName: "GrasshopperMcpBridge.HandleRequest",
-                    showMessage: false);
+                    ex: ex,
+                    funcName: "GrasshopperMcpBridge.HandleRequest",
+                    isSilent: true);
             }
             finally
             {

@@ -18,6 +18,8 @@ public static class GHModifiersParamTypeMapper
         return param switch
         {
             GH_NumberSlider _ => ParameterType.NumberSlider,
+            GH_BooleanToggle _ => ParameterType.Boolean,
+            GH_Panel _ => ParameterType.String,
             Param_Number _ => ParameterType.NumberSlider,
             Param_Integer _ => ParameterType.IntegerSlider,
             Param_Point _ => ParameterType.Point,
