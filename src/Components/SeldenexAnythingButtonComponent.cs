@@ -241,9 +241,9 @@ namespace BelviRel.Grasshopper.Plugin.Components
         {
             base.Render(canvas, graphics, channel);
 
-            // The base draws every channel as usual; the button itself is painted only during the
-            // Wires pass.
-            if (channel != GH_CanvasChannel.Wires)
+            // The base draws every channel as usual; the button itself is painted over the body
+            // during the Objects pass.
+            if (channel != GH_CanvasChannel.Objects)
                 return;
 
             var slateColor = Color.FromArgb(30, 41, 59);

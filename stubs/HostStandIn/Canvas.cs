@@ -45,7 +45,7 @@ namespace Grasshopper.Kernel
 
         public void RenderToCanvas(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel) => Render(canvas, graphics, channel);
 
-        protected virtual void Layout() => Bounds = new RectangleF(Pivot, new SizeF(110, 24));
+        protected virtual void Layout() => Bounds = new RectangleF(Pivot, new SizeF(130, 32));
 
         protected virtual IEnumerable<string> BodyLines()
         {
