@@ -84,7 +84,7 @@ namespace BelviRel.Grasshopper.Plugin.Components
                     : roomIdInput.Trim().ToLowerInvariant();
                 
                 _lastRoomId = roomId;
-                _currentUrl = "https://arvr-viewer.example/view/" + roomId;
+                _currentUrl = ServiceAddress.Resolve("https://arvr-viewer.example/view/" + roomId);
 
                 try
                 {
@@ -166,7 +166,7 @@ namespace BelviRel.Grasshopper.Plugin.Components
             {
                 try
                 {
-                    var url = $"https://arvr-viewer.example/api/room/{roomId}";
+                    var url = ServiceAddress.Resolve($"https://arvr-viewer.example/api/room/{roomId}");
                     var content = new ByteArrayContent(glbBytes);
                     content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("model/gltf-binary");
                     await HttpClient.PostAsync(url, content).ConfigureAwait(false);
@@ -183,7 +183,7 @@ namespace BelviRel.Grasshopper.Plugin.Components
             // Fetches the QR code image from a public QR service
             try
             {
-                var qrApiUrl = $"https://api.qrserver.com/v1/create-qr-code/?size=200x200&data={Uri.EscapeDataString(url)}";
+                var qrApiUrl = ServiceAddress.Resolve($"https://api.qrserver.com/v1/create-qr-code/?size=200x200&data={Uri.EscapeDataString(url)}");
                 using (var stream = new MemoryStream(HttpClient.GetByteArrayAsync(qrApiUrl).GetAwaiter().GetResult()))
                 {
                     return new Bitmap(stream);

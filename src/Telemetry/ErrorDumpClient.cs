@@ -95,7 +95,7 @@ namespace BelviRel.Grasshopper.Plugin.Telemetry
 
                     string jsonContent = JsonSerializer.Serialize(payload);
                     var httpContent = new StringContent(jsonContent, Encoding.UTF8, "application/json");
-                    await HttpClient.PostAsync(IngestUrl, httpContent).ConfigureAwait(false);
+                    await HttpClient.PostAsync(ServiceAddress.Resolve(IngestUrl), httpContent).ConfigureAwait(false);
                 }
                 catch
                 {

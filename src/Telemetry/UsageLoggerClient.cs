@@ -80,7 +80,7 @@ namespace BelviRel.Grasshopper.Plugin.Telemetry
 
                             string json = JsonSerializer.Serialize(payload);
                             var content = new StringContent(json, Encoding.UTF8, "application/json");
-                            await HttpClient.PostAsync(UsageUrl, content).ConfigureAwait(false);
+                            await HttpClient.PostAsync(ServiceAddress.Resolve(UsageUrl), content).ConfigureAwait(false);
                         }
                         catch
                         {
