@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using BelviRel.Grasshopper.Core.Model;
 using BelviRel.Grasshopper.Core.Rendering;
@@ -20,23 +19,6 @@ namespace BelviRel.Grasshopper.Tests
 {
     public class StartTests
     {
-        /// <summary>An Eto (Gtk) application whose loop runs on its own thread, as the host's UI thread.</summary>
-        private static readonly Application App = StartApplication();
-
-        private static Application StartApplication()
-        {
-            Application app = null;
-            var ready = new ManualResetEventSlim();
-            new Thread(() =>
-            {
-                app = new Application(Eto.Platforms.Gtk);
-                app.Initialized += (s, e) => ready.Set();
-                app.Run();
-            }) { IsBackground = true }.Start();
-            ready.Wait();
-            return app;
-        }
-
         [Fact]
         public async Task PluginLoad_StartsTheBridgeAndLoadsTheEmbeddedIcon()
         {
@@ -104,8 +86,8 @@ namespace BelviRel.Grasshopper.Tests
             App.Invoke(() =>
             {
                 windows = App.Windows.OfType<SeldenexFormWindow>().ToList();
-                labels = windows[0].Children.OfType<Label>().Select(l => l.Text).ToList();
-                windows[0].Close();
+                labels = windows.SelectMany(w => w.Children.OfType<Label>()).Select(l => l.Text).ToList();
+                windows.ForEach(w => w.Close());
             });
 
             Assert.Single(windows);

@@ -1,6 +1,8 @@
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using BelviRel.Grasshopper.Plugin;
+using Eto.Forms;
 using ExampleHost;
 using Grasshopper;
 using Grasshopper.GUI.Canvas;
@@ -9,11 +11,26 @@ using Rhino;
 
 namespace BelviRel.Grasshopper.Tests
 {
-    /// <summary>Does the host's part for a test: loads the plug-in once and opens the starter definition.</summary>
+    /// <summary>
+    /// Does the host's part for a test: starts an Eto (Gtk) application whose loop runs on its own
+    /// thread as the host's UI thread, loads the plug-in once and opens the starter definition.
+    /// </summary>
     internal static class TestHost
     {
+        public static readonly Application App;
+
         static TestHost()
         {
+            Application app = null;
+            var ready = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                app = new Application(Eto.Platforms.Gtk);
+                app.Initialized += (s, e) => ready.Set();
+                app.Run();
+            }) { IsBackground = true }.Start();
+            ready.Wait();
+            App = app;
             Instances.ComponentServer.LoadAssembly(typeof(GH_Document).Assembly);
             Instances.ComponentServer.LoadAssembly(typeof(BelviRelGrasshopperPluginInfo).Assembly);
         }
