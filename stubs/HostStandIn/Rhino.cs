@@ -18,6 +18,8 @@ namespace Rhino
         /// <summary>
         /// Runs the delegate on the Eto UI thread when an Eto application runs, else at once. It
         /// returns after the delegate has run, and the delegate's exception reaches the caller.
+        /// Eto caches its platform per thread on first use, so the host starts its application
+        /// before any other thread calls this.
         /// </summary>
         public static void InvokeOnUiThread(Delegate method, params object[] args)
         {
