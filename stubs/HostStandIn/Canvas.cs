@@ -212,11 +212,9 @@ namespace Grasshopper.Kernel
 
     internal sealed class GH_ObjectProxy : IGH_ObjectProxy, IGH_InstanceDescription
     {
-        private readonly Type _type;
-
         public GH_ObjectProxy(Type type)
         {
-            _type = type;
+            Type = type;
             var sample = CreateInstance();
             Name = sample.Name;
             NickName = sample.NickName;
@@ -225,9 +223,9 @@ namespace Grasshopper.Kernel
         public string Name { get; }
         public string NickName { get; }
         public IGH_InstanceDescription Desc => this;
-        public Type Type => _type;
+        public Type Type { get; }
 
-        public IGH_DocumentObject CreateInstance() => (IGH_DocumentObject)Activator.CreateInstance(_type);
+        public IGH_DocumentObject CreateInstance() => (IGH_DocumentObject)Activator.CreateInstance(Type);
     }
 
     /// <summary>Every placeable type the host has loaded.</summary>
