@@ -294,8 +294,8 @@ namespace BelviRel.Grasshopper.Plugin.Execution
 
         /// <summary>
         /// Looks the name up as a full layer path, passing -1 as the not-found result. Only when
-        /// nothing is found is a new top-level layer with that name and a blue colour added, and
-        /// its index in the layer table is returned.
+        /// nothing is found is each missing level of the path (such as BelviRel, then Grasshopper
+        /// under it) added with a blue colour, and the index of the last level is returned.
         /// </summary>
         private static int EnsureLayer(RhinoDoc doc, string layerName)
         {
@@ -303,12 +303,24 @@ namespace BelviRel.Grasshopper.Plugin.Execution
             if (index >= 0)
                 return index;
 
-            var layer = new Layer
+            var path = "";
+            foreach (var name in layerName.Split(new[] { "::" }, StringSplitOptions.None))
             {
-                Name = layerName,
-                Color = System.Drawing.Color.FromArgb(0, 120, 215) // BelviRel Electric Blue
-            };
-            return doc.Layers.Add(layer);
+                var parentId = index >= 0 ? doc.Layers[index].Id : Guid.Empty;
+                path = path.Length == 0 ? name : path + "::" + name;
+                index = doc.Layers.FindByFullPath(path, -1);
+                if (index >= 0)
+                    continue;
+
+                var layer = new Layer
+                {
+                    Name = name,
+                    ParentLayerId = parentId,
+                    Color = System.Drawing.Color.FromArgb(0, 120, 215) // BelviRel Electric Blue
+                };
+                index = doc.Layers.Add(layer);
+            }
+            return index;
         }
     }
 }

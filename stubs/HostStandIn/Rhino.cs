@@ -45,18 +45,30 @@ namespace Rhino
         public ViewTable Views { get; } = new ViewTable();
     }
 
+    /// <summary>
+    /// Layers nest through their parent's id; a full path joins the names from the top with "::",
+    /// so a name that holds "::" is not valid and is not added (-1). An added layer gets an id.
+    /// </summary>
     public class LayerTable : List<Layer>
     {
         public int FindByFullPath(string layerPath, int notFoundReturnValue)
         {
-            int index = FindIndex(l => string.Equals(l.Name, layerPath, StringComparison.OrdinalIgnoreCase));
+            int index = FindIndex(l => string.Equals(FullPath(l), layerPath, StringComparison.OrdinalIgnoreCase));
             return index >= 0 ? index : notFoundReturnValue;
         }
 
         public new int Add(Layer layer)
         {
+            if (string.IsNullOrEmpty(layer.Name) || layer.Name.Contains("::")) return -1;
+            if (layer.Id == Guid.Empty) layer.Id = Guid.NewGuid();
             base.Add(layer);
             return Count - 1;
+        }
+
+        private string FullPath(Layer layer)
+        {
+            var parent = Find(l => l.Id == layer.ParentLayerId && layer.ParentLayerId != Guid.Empty);
+            return parent == null ? layer.Name : FullPath(parent) + "::" + layer.Name;
         }
     }
 

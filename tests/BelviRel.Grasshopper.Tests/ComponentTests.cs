@@ -49,9 +49,10 @@ namespace BelviRel.Grasshopper.Tests
             Assert.Equal(7.5, Find<Param_Number>(document, "Area").VolatileData.AllData(true).Single().Value);
             Assert.Equal(2, result.BakedObjectCount);
             var rhino = RhinoDoc.ActiveDoc;
-            Assert.Equal("BelviRel::Test", Assert.Single(rhino.Layers).Name);
+            Assert.Equal(new[] { "BelviRel", "Test" }, rhino.Layers.Select(l => l.Name));
+            Assert.Equal(1, rhino.Layers.FindByFullPath("BelviRel::Test", -1));
             Assert.Equal(4, rhino.Objects.Count);
-            Assert.All(rhino.Objects, o => Assert.Equal(0, o.Attributes.LayerIndex));
+            Assert.All(rhino.Objects, o => Assert.Equal(1, o.Attributes.LayerIndex));
         }
 
         [Fact]

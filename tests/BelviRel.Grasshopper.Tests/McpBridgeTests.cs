@@ -131,12 +131,14 @@ namespace BelviRel.Grasshopper.Tests
             button.Params.Input[2].AddSource(Find<Param_Geometry>(document, "Result"));
 
             Assert.True(Post("/solve").GetProperty("success").GetBoolean());
-            var bake = Post("/bake", "{\"name\":\"AnythingBtn\",\"layer\":\"Baked\"}");
+            var bake = Post("/bake", "{\"name\":\"AnythingBtn\",\"layer\":\"BelviRel::Baked\"}");
             Assert.True(Post("/anything-button/click").GetProperty("success").GetBoolean());
 
             Assert.Equal(1, bake.GetProperty("bakedCount").GetInt32());
-            Assert.IsType<Brep>(RhinoDoc.ActiveDoc.Objects.Single().Geometry);
-            Assert.Equal(0, RhinoDoc.ActiveDoc.Layers.FindByFullPath("Baked", -1));
+            var baked = RhinoDoc.ActiveDoc.Objects.Single();
+            Assert.IsType<Brep>(baked.Geometry);
+            Assert.Equal(1, baked.Attributes.LayerIndex);
+            Assert.Equal(1, RhinoDoc.ActiveDoc.Layers.FindByFullPath("BelviRel::Baked", -1));
             Assert.Equal(true, Output(button, 0));
         }
 
