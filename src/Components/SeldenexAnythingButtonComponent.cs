@@ -1,6 +1,6 @@
 /*
  * Adds a canvas component whose body carries a drawn push button. Its action runs either when the
- * button is clicked or when the Trigger input is true during a solve. The attributes class lays
+ * button is clicked or when the Trigger input turns true in a solve. The attributes class lays
  * out and paints the button and passes clicks inside it to ExecuteAction. ExecuteAction records a
  * status line, sets a fired flag, and either starts a full document solve or expires this
  * component. SolveInstance stores the latest action name and payload, outputs the flag and status,
@@ -33,6 +33,10 @@ namespace BelviRel.Grasshopper.Plugin.Components
         /// firing into a one-solve pulse on the Fired output.
         /// </summary>
         private bool _justFired;
+        /// <summary>
+        /// The Trigger value of the previous solve, so only a change from false to true fires.
+        /// </summary>
+        private bool _lastTrigger;
         private object _cachedPayload;
         /// <summary>
         /// Text sent to the Status output; it stays Ready until the first firing.
@@ -99,13 +103,13 @@ namespace BelviRel.Grasshopper.Plugin.Components
             _currentAction = action;
             _cachedPayload = payload;
 
-            // A true Trigger fires only when no firing is waiting to be reported. Because the flag
-            // is cleared at the end of each solve, a Trigger that stays true fires again on every
-            // solve.
-            if (trigger && !_justFired)
+            // A true Trigger fires only when it was false in the previous solve and no firing is
+            // waiting to be reported, so a Trigger that stays true fires once and not on every solve.
+            if (trigger && !_lastTrigger && !_justFired)
             {
                 ExecuteAction();
             }
+            _lastTrigger = trigger;
 
             DA.SetData(0, _justFired);
             DA.SetData(1, _status);

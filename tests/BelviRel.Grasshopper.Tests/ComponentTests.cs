@@ -92,6 +92,8 @@ namespace BelviRel.Grasshopper.Tests
             Assert.Equal(true, Output(button, 0));
             Assert.StartsWith("Executed 'Solve' at ", (string)Output(button, 1));
             Assert.Equal("payload", Output(button, 2));
+            document.NewSolution(true);
+            Assert.Equal(false, Output(button, 0));
 
             SetInput(button, 3, false);
             document.NewSolution(false);
@@ -102,6 +104,13 @@ namespace BelviRel.Grasshopper.Tests
             Assert.Equal(false, Output(button, 0));
             canvas.MouseDown(new PointF(680, button.Attributes.Bounds.Bottom - 10));
             Assert.Equal(true, Output(button, 0));
+
+            using (var picture = new Bitmap(1000, 600))
+            {
+                using (var graphics = Graphics.FromImage(picture)) canvas.Paint(graphics);
+                var bounds = button.Attributes.Bounds;
+                Assert.Equal(Color.FromArgb(30, 41, 59).ToArgb(), picture.GetPixel((int)bounds.X + 12, (int)bounds.Bottom - 14).ToArgb());
+            }
         }
     }
 }
