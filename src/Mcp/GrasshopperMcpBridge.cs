@@ -163,7 +163,8 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                 string path = req.Url?.AbsolutePath.TrimEnd('/').ToLowerInvariant() ?? "";
                 string method = req.HttpMethod.ToUpperInvariant();
 
-                object result;
+                // The canvas, component and diagnostics reads run on the UI thread, where the document is changed
+                object result = null;
                 switch (path)
                 {
                     case "/health":
@@ -173,15 +174,15 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
 
                     case "/canvas":
                     case "/summary":
-                        result = GetCanvasSummary();
+                        Rhino.RhinoApp.InvokeOnUiThread(() => result = GetCanvasSummary());
                         break;
 
                     case "/components":
-                        result = GetComponents();
+                        Rhino.RhinoApp.InvokeOnUiThread(() => result = GetComponents());
                         break;
 
                     case "/diagnostics":
-                        result = GetDiagnostics();
+                        Rhino.RhinoApp.InvokeOnUiThread(() => result = GetDiagnostics());
                         break;
 
                     case "/slider":
@@ -1143,6 +1144,8 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                 if (comps.Count == 0) return;
 
                 var layers = new Dictionary<Guid, int>();
+                // One pass per component, so a column is right even when a source comes later in document order
+                for (int pass = 0; pass < comps.Count; pass++)
                 foreach (var comp in comps)
                 {
                     int maxPrev = -1;

@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using BelviRel.Grasshopper.Plugin.Components;
 using BelviRel.Grasshopper.Plugin.Mcp;
 using Grasshopper.Kernel;
@@ -57,6 +59,21 @@ namespace BelviRel.Grasshopper.Tests
             Assert.Equal(0, Get("/diagnostics").GetProperty("errorCount").GetInt32());
             Assert.Equal("{0}", wire.GetProperty("branches")[0].GetProperty("path").GetString());
             Assert.StartsWith("Inputs: 3,", wire.GetProperty("branches")[0].GetProperty("values")[0].GetString());
+
+            var changeDone = new ManualResetEventSlim();
+            var changing = new ManualResetEventSlim();
+            App.AsyncInvoke(() =>
+            {
+                var passing = Place<SeldenexAnythingButtonComponent>(document);
+                changing.Set();
+                changeDone.Wait();
+                document.RemoveObject(passing, false);
+            });
+            changing.Wait();
+            var read = Task.Run(() => Get("/components"));
+            read.Wait(500);
+            changeDone.Set();
+            Assert.Equal(1, read.Result.GetProperty("count").GetInt32());
         }
 
         [Fact]
@@ -98,8 +115,11 @@ namespace BelviRel.Grasshopper.Tests
             Assert.True(Post("/group/create", $"{{\"title\":\"Tools\",\"components\":[\"{id}\"]}}").GetProperty("success").GetBoolean());
             Assert.Equal(button.InstanceGuid, Find<GH_Group>(document, "Tools").ObjectIDs.Single());
 
-            Assert.Equal(1, Post("/layout/auto").GetProperty("rearranged").GetInt32());
-            Assert.Equal(100f, button.Attributes.Pivot.X);
+            var upstream = Place<SeldenexARVRPublishComponent>(document);
+            button.Params.Input[2].AddSource(upstream.Params.Output[3]);
+            Assert.Equal(2, Post("/layout/auto").GetProperty("rearranged").GetInt32());
+            Assert.Equal(100f, upstream.Attributes.Pivot.X);
+            Assert.Equal(360f, button.Attributes.Pivot.X);
 
             Assert.True(Post("/component/delete", $"{{\"id\":\"{id}\"}}").GetProperty("success").GetBoolean());
             Assert.Empty(document.Objects.OfType<SeldenexAnythingButtonComponent>());
