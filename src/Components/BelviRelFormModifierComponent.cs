@@ -24,6 +24,12 @@ namespace BelviRel.Grasshopper.Plugin.Components
     {
         private SeldenexFormWindow _activeWindow;
 
+        /// <summary>
+        /// The Auto Bake and Layer inputs of the last solve, which a double-click opens the form with.
+        /// </summary>
+        internal bool AutoBake { get; private set; } = true;
+        internal string Layer { get; private set; } = "BelviRel::Grasshopper";
+
         public BelviRelFormModifierComponent()
             : base(
                 "BelviRel Form",
@@ -63,6 +69,8 @@ namespace BelviRel.Grasshopper.Plugin.Components
                 DA.GetData(0, ref openForm);
                 DA.GetData(1, ref autoBake);
                 DA.GetData(2, ref layer);
+                AutoBake = autoBake;
+                Layer = layer;
 
                 // 1. Walk the live GH_Document!
                 var doc = OnPingDocument();
@@ -195,7 +203,7 @@ namespace BelviRel.Grasshopper.Plugin.Components
             {
                 var rawDescriptors = GhDocumentParameterWalker.Walk(doc);
                 var schemaList = GHModifiersNamingConvention.ToSchemaList(rawDescriptors);
-                _component.OpenFormWindow(doc, schemaList, true, "BelviRel::Grasshopper");
+                _component.OpenFormWindow(doc, schemaList, _component.AutoBake, _component.Layer);
                 return GH_ObjectResponse.Handled;
             }
             return base.RespondToMouseDoubleClick(sender, e);

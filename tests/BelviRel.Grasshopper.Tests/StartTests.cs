@@ -12,6 +12,7 @@ using BelviRel.Grasshopper.Plugin.UI;
 using Eto.Forms;
 using Grasshopper;
 using Grasshopper.Kernel;
+using Rhino;
 using Xunit;
 using static BelviRel.Grasshopper.Tests.TestHost;
 
@@ -75,6 +76,9 @@ namespace BelviRel.Grasshopper.Tests
         {
             var document = Open();
             var form = Place<BelviRelFormModifierComponent>(document);
+            SetInput(form, 1, false);
+            SetInput(form, 2, "Custom::Layer");
+            document.NewSolution(false);
             var canvas = Instances.ActiveCanvas;
             var inside = new PointF(form.Attributes.Pivot.X + 10, form.Attributes.Pivot.Y + 10);
 
@@ -83,14 +87,20 @@ namespace BelviRel.Grasshopper.Tests
 
             List<SeldenexFormWindow> windows = null;
             List<string> labels = null;
+            bool? autoBake = null;
             App.Invoke(() =>
             {
                 windows = App.Windows.OfType<SeldenexFormWindow>().ToList();
                 labels = windows.SelectMany(w => w.Children.OfType<Label>()).Select(l => l.Text).ToList();
+                autoBake = windows[0].Children.OfType<CheckBox>().Single(c => c.Text.StartsWith("Auto-bake")).Checked;
+                windows[0].Children.OfType<Button>().Single(b => b.Text == "Bake to Rhino").PerformClick();
                 windows.ForEach(w => w.Close());
             });
 
             Assert.Single(windows);
+            Assert.False(autoBake);
+            Assert.Equal(1, RhinoDoc.ActiveDoc.Layers.FindByFullPath("Custom::Layer", -1));
+            Assert.Equal(new[] { 1, 1 }, RhinoDoc.ActiveDoc.Objects.Select(o => o.Attributes.LayerIndex));
             Assert.Contains("Inputs", labels);
             Assert.Contains("Width", labels);
         }
