@@ -84,7 +84,7 @@ namespace BelviRel.Grasshopper.Plugin.Components
                     : roomIdInput.Trim().ToLowerInvariant();
                 
                 _lastRoomId = roomId;
-                _currentUrl = ServiceAddress.Resolve("https://arvr-viewer.example/view/" + roomId);
+                _currentUrl = ServiceAddress.Resolve("https://arvr-viewer.example/view/" + Uri.EscapeDataString(roomId));
 
                 try
                 {
@@ -166,7 +166,7 @@ namespace BelviRel.Grasshopper.Plugin.Components
             {
                 try
                 {
-                    var url = ServiceAddress.Resolve($"https://arvr-viewer.example/api/room/{roomId}");
+                    var url = ServiceAddress.Resolve($"https://arvr-viewer.example/api/room/{Uri.EscapeDataString(roomId)}");
                     var content = new ByteArrayContent(glbBytes);
                     content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("model/gltf-binary");
                     await HttpClient.PostAsync(url, content).ConfigureAwait(false);
@@ -185,8 +185,10 @@ namespace BelviRel.Grasshopper.Plugin.Components
             {
                 var qrApiUrl = ServiceAddress.Resolve($"https://api.qrserver.com/v1/create-qr-code/?size=200x200&data={Uri.EscapeDataString(url)}");
                 using (var stream = new MemoryStream(HttpClient.GetByteArrayAsync(qrApiUrl).GetAwaiter().GetResult()))
+                using (var image = new Bitmap(stream))
                 {
-                    return new Bitmap(stream);
+                    // A copy, as a bitmap read from a stream needs that stream for its whole life
+                    return new Bitmap(image);
                 }
             }
             catch

@@ -42,9 +42,9 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
 
                 for (int targetPort = preferredPort; targetPort < preferredPort + 10; targetPort++)
                 {
+                    var httpListener = new HttpListener();
                     try
                     {
-                        var httpListener = new HttpListener();
                         httpListener.Prefixes.Add($"http://127.0.0.1:{targetPort}/");
                         httpListener.Start();
                         
@@ -70,7 +70,8 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                     }
                     catch
                     {
-                        // port conflict loop
+                        // port conflict loop: the failed listener is released before the next port
+                        httpListener.Close();
                     }
                 }
             }

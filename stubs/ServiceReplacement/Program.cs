@@ -48,7 +48,7 @@ namespace ServiceReplacement
 
             if (request.HttpMethod == "POST" && path.StartsWith("/api/room/"))
             {
-                string room = path.Substring("/api/room/".Length);
+                string room = Uri.UnescapeDataString(path.Substring("/api/room/".Length));
                 Rooms[room] = body;
                 bool glb = body.Length >= 4 && Encoding.ASCII.GetString(body, 0, 4) == "glTF";
                 Console.WriteLine($"[arvr] room '{room}': {body.Length} bytes{(glb ? " (GLB)" : " (not a GLB)")}, {Rooms.Count} room(s) kept");
