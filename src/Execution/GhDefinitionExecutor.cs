@@ -214,7 +214,7 @@ namespace BelviRel.Grasshopper.Plugin.Execution
                 return bakedIds;
 
             // Ensure layer exists
-            int layerIndex = EnsureLayer(doc, layerName);
+            int layerIndex = EnsureLayer(doc, layerName, Color.FromArgb(0, 120, 215)); // BelviRel Electric Blue
 
             // One attributes object carries the layer index to every bake call below.
             var attributes = new ObjectAttributes
@@ -295,9 +295,10 @@ namespace BelviRel.Grasshopper.Plugin.Execution
         /// <summary>
         /// Looks the name up as a full layer path, passing -1 as the not-found result. Only when
         /// nothing is found is each missing level of the path (such as BelviRel, then Grasshopper
-        /// under it) added with a blue colour, and the index of the last level is returned.
+        /// under it) added, in the given colour if there is one, and the index of the last level
+        /// is returned. The MCP bridge's bake uses it too.
         /// </summary>
-        private static int EnsureLayer(RhinoDoc doc, string layerName)
+        internal static int EnsureLayer(RhinoDoc doc, string layerName, Color? colour)
         {
             int index = doc.Layers.FindByFullPath(layerName, -1);
             if (index >= 0)
@@ -315,9 +316,10 @@ namespace BelviRel.Grasshopper.Plugin.Execution
                 var layer = new Layer
                 {
                     Name = name,
-                    ParentLayerId = parentId,
-                    Color = System.Drawing.Color.FromArgb(0, 120, 215) // BelviRel Electric Blue
+                    ParentLayerId = parentId
                 };
+                if (colour.HasValue)
+                    layer.Color = colour.Value;
                 index = doc.Layers.Add(layer);
             }
             return index;

@@ -559,18 +559,7 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                 if (comp != null)
                 {
                     // Each level of a nested path such as BelviRel::Bake is found or added under the one before it
-                    int layerIdx = -1;
-                    string layerPath = "";
-                    foreach (var levelName in layer.Split(new[] { "::" }, StringSplitOptions.None))
-                    {
-                        var parentId = layerIdx >= 0 ? rhinoDoc.Layers[layerIdx].Id : Guid.Empty;
-                        layerPath = layerPath.Length == 0 ? levelName : layerPath + "::" + levelName;
-                        layerIdx = rhinoDoc.Layers.FindByFullPath(layerPath, -1);
-                        if (layerIdx < 0)
-                        {
-                            layerIdx = rhinoDoc.Layers.Add(new Rhino.DocObjects.Layer { Name = levelName, ParentLayerId = parentId });
-                        }
-                    }
+                    int layerIdx = BelviRel.Grasshopper.Plugin.Execution.GhDefinitionExecutor.EnsureLayer(rhinoDoc, layer, null);
 
                     var atts = new Rhino.DocObjects.ObjectAttributes { LayerIndex = layerIdx };
                     foreach (var param in comp.Params.Output)
