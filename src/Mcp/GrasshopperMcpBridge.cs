@@ -576,7 +576,7 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                             // Fallback: bake each bake-aware item of the volatile data
                             foreach (var goo in param.VolatileData.AllData(true))
                             {
-                                if (goo is IGH_BakeAwareData bakeObj && bakeObj.BakeGeometry(rhinoDoc, atts, out Guid id))
+                                if (goo is IGH_BakeAwareData bakeObj && bakeObj.BakeGeometry(rhinoDoc, atts, out _))
                                 {
                                     bakedCount++;
                                 }

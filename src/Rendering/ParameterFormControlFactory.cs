@@ -77,9 +77,8 @@ namespace BelviRel.Grasshopper.Plugin.Rendering
         private static Control CreateTextBox(FormField field)
         {
             var text = new TextBox { Text = field.EffectiveValue?.ToString() ?? string.Empty };
-            var capturedText = text; // explicit capture for lambda clarity
-            capturedText.TextChanged += (_, _) => field.SetValue(capturedText.Text);
-            return capturedText;
+            text.TextChanged += (_, _) => field.SetValue(text.Text);
+            return text;
         }
 
         private static Control CreateCheckBox(FormField field)
