@@ -927,15 +927,15 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                 if (tgtComp == null) { msg = $"Target '{to}' not found."; return; }
 
                 var outParam = FindParam(srcComp.Params.Output, fromParamName);
-                var inParam2 = FindParam(tgtComp.Params.Input, toParamName);
+                var inputParam = FindParam(tgtComp.Params.Input, toParamName);
 
-                if (outParam != null && inParam2 != null)
+                if (outParam != null && inputParam != null)
                 {
-                    if (replace) inParam2.RemoveAllSources();
-                    inParam2.AddSource(outParam);
+                    if (replace) inputParam.RemoveAllSources();
+                    inputParam.AddSource(outParam);
                     ghDoc.NewSolution(false);
                     success = true;
-                    msg = $"Wired '{srcComp.NickName}.{outParam.NickName}' -> '{tgtComp.NickName}.{inParam2.NickName}'";
+                    msg = $"Wired '{srcComp.NickName}.{outParam.NickName}' -> '{tgtComp.NickName}.{inputParam.NickName}'";
                 }
                 else
                 {
@@ -1197,14 +1197,14 @@ namespace BelviRel.Grasshopper.Plugin.Mcp
                 var ghDoc = GetActiveDocument();
                 if (ghDoc == null) return;
 
-                var testPanel = new global::Grasshopper.Kernel.Special.GH_Panel();
-                testPanel.CreateAttributes();
-                testPanel.SetUserText(text);
-                testPanel.Attributes.Pivot = new System.Drawing.PointF(x, y);
-                testPanel.Attributes.Bounds = new System.Drawing.RectangleF(x, y, w, h);
-                ghDoc.AddObject(testPanel, false);
+                var notePanel = new global::Grasshopper.Kernel.Special.GH_Panel();
+                notePanel.CreateAttributes();
+                notePanel.SetUserText(text);
+                notePanel.Attributes.Pivot = new System.Drawing.PointF(x, y);
+                notePanel.Attributes.Bounds = new System.Drawing.RectangleF(x, y, w, h);
+                ghDoc.AddObject(notePanel, false);
                 
-                newId = testPanel.InstanceGuid.ToString();
+                newId = notePanel.InstanceGuid.ToString();
                 success = true;
             });
 

@@ -9,7 +9,7 @@ namespace BelviRel.Grasshopper.Plugin.Reflection
     /// <summary>
     /// Walks the active Grasshopper definition and produces a flat list of
     /// <see cref="RawParameterDescriptor"/>s ready to feed into
-    /// <see cref="ParameterGroupingResolver"/>.
+    /// <see cref="GHModifiersNamingConvention"/>.
     ///
     /// <para>
     /// This is the IO/adapter boundary: it calls the GH SDK and converts
